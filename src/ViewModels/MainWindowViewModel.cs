@@ -478,7 +478,7 @@ namespace WatermarkRemover.ViewModels
 
                     // Builds a mask the full size of the image with one channel, because Inpaint
                     // needs a mask the same size as src; only the region for r is filled in below.
-                    Mat zero = new Mat(src.Height, src.Width, src1.Type());
+                    Mat zero = new Mat(src.Height, src.Width, src1.Type(), Scalar.All(0));
                     // The roi bounds are rows Y to Y+Height and columns X to X+Width, so a
                     // rectangle that reaches past the image edge makes this call throw, and the
                     // catch shows the error.
@@ -489,7 +489,7 @@ namespace WatermarkRemover.ViewModels
 
                     // Inpaints src in place with a radius of 30 pixels, so the next rectangle
                     // works on the already repaired image.
-                    Cv2.Inpaint(src, zero, src, 30, InpaintMethod.NS);
+                    Cv2.Inpaint(src, zero, src, 30, InpaintTypes.NS);
                 }
 
                 // An empty TargetDir, as set by SourceDirChecked, means the result is saved next
