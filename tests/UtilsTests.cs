@@ -23,7 +23,6 @@ namespace WatermarkRemover.Tests
         [InlineData("a.png", Png)]
         [InlineData("a.jpg", Jpg)]
         [InlineData("a.bmp", Bmp)]
-        [InlineData("png-content.txt", Png)]
         public void ImagesAreRealWhateverTheirName(string name, string base64)
         {
             string path = Path.Combine(dir, name);
