@@ -95,11 +95,10 @@ namespace WatermarkRemover
             try
             {
                 // Other processes with this name are counted, excluding this one, and the app
-                // exits only if the count is above one: with two copies already running a third
-                // quits, but a second copy starts.
+                // exits if any is found, so only one copy runs.
                 if (System.Diagnostics.Process.GetProcessesByName(
                  System.Diagnostics.Process.GetCurrentProcess().ProcessName).Where(
-                            o => o.Id != System.Diagnostics.Process.GetCurrentProcess().Id).Count() > 1)
+                            o => o.Id != System.Diagnostics.Process.GetCurrentProcess().Id).Count() > 0)
                 {
                     Environment.Exit(0);
                 }

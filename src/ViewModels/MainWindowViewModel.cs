@@ -415,7 +415,7 @@ namespace WatermarkRemover.ViewModels
         {
             try
             {
-                if (SelectedImageItem == null || !File.Exists(SelectedImageItem.ThisFilePath) || SelectedImageItem.Rectangles.Count == 0)
+                if (SelectedImageItem == null || !File.Exists(SelectedImageItem.ThisFilePath) || SelectedImageItem.Rectangles.Count == 0 || this.timer != null)
                 {
                     return;
                 }
@@ -490,6 +490,11 @@ namespace WatermarkRemover.ViewModels
                     // Inpaints src in place with a radius of 30 pixels, so the next rectangle
                     // works on the already repaired image.
                     Cv2.Inpaint(src, zero, src, 30, InpaintTypes.NS);
+                    dst.Dispose();
+                    roi.Dispose();
+                    zero.Dispose();
+                    mask.Dispose();
+                    src1.Dispose();
                 }
 
                 // An empty TargetDir, as set by SourceDirChecked, means the result is saved next
@@ -499,6 +504,7 @@ namespace WatermarkRemover.ViewModels
                 // repeated runs never collide.
                 path = System.IO.Path.Combine(path, Guid.NewGuid().ToString() + System.IO.Path.GetExtension(SelectedImageItem.ThisFilePath));
                 src.SaveImage(path);
+                src.Dispose();
 
                 ThisWindow.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -661,6 +667,10 @@ namespace WatermarkRemover.ViewModels
                         Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#80DC143C"))
                     };
                     ThisCanvas.Children.Add(rect);
+                }
+                if (rect == null)
+                {
+                    return;
                 }
 
                 rect.Width = Math.Abs(p.X - location.X);
