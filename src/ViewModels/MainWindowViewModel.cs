@@ -271,7 +271,7 @@ namespace WatermarkRemover.ViewModels
 
         private void AddImage()
         {
-            OpenFileDialog myFolderBrowserDialog = new OpenFileDialog
+            OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Title = "选择数据源文件",
                 Filter = "图像文件(*.bmp, *.jpg, *.png)|*.bmp;*.jpg;*.png",
@@ -280,13 +280,13 @@ namespace WatermarkRemover.ViewModels
                 RestoreDirectory = true
             };
 
-            if (myFolderBrowserDialog.ShowDialog() == false)
+            if (openFileDialog.ShowDialog() == false)
             {
                 return;
             }
 
             DropVisibility = Visibility.Collapsed;
-            DoAddImage(myFolderBrowserDialog.FileName);
+            DoAddImage(openFileDialog.FileName);
         }
 
 
