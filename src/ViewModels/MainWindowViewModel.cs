@@ -33,7 +33,7 @@ namespace WatermarkRemover.ViewModels
 
         private Visibility editBtnVisibility = Visibility.Collapsed;
         private Visibility dropVisibility;
-        private double scal = 1;
+        private double scale = 1;
 
         private string scaling = "100%";
         private string targetDir;
@@ -244,8 +244,8 @@ namespace WatermarkRemover.ViewModels
                 ThisCanvas.MouseMove += canvas_MouseMove;
                 ThisCanvas.MouseLeftButtonUp += canvas_LeftMouseUp;
                 ThisCanvas.MouseLeave += canvas_MouseLeave;
-                scal = 1;
-                Scaling = $"{scal * 100}%";
+                scale = 1;
+                Scaling = $"{scale * 100}%";
 
                 ThisCanvas.Children.Clear();
                 // Stored rectangles are in image pixels, and the scale is reset to 1 just above,
@@ -327,12 +327,12 @@ namespace WatermarkRemover.ViewModels
             }
 
             // 允许放大到200%
-            if (scal > 2)
+            if (scale > 2)
             {
                 return;
             }
 
-            scal += 0.1;
+            scale += 0.1;
             ThisCanvas.Height = ThisCanvas.Height * 1.1;
             ThisCanvas.Width = ThisCanvas.Width * 1.1;
 
@@ -349,7 +349,7 @@ namespace WatermarkRemover.ViewModels
                 }
             }
 
-            Scaling = $"{scal * 100}%";
+            Scaling = $"{scale * 100}%";
         }
 
 
@@ -364,12 +364,12 @@ namespace WatermarkRemover.ViewModels
             }
             // The scale can go down to about 0.1. Every step divides by 1.1, so sizes follow a
             // geometric series while the label shows a linear percentage.
-            if (scal < 0.2)
+            if (scale < 0.2)
             {
                 return;
             }
 
-            scal -= 0.1;
+            scale -= 0.1;
             ThisCanvas.Height = ThisCanvas.Height / 1.1;
             ThisCanvas.Width = ThisCanvas.Width / 1.1;
 
@@ -386,7 +386,7 @@ namespace WatermarkRemover.ViewModels
                 }
             }
 
-            Scaling = $"{scal * 100}%";
+            Scaling = $"{scale * 100}%";
         }
 
         /// <summary>
