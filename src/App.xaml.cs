@@ -110,13 +110,13 @@ namespace WatermarkRemover
                     AboutUs.Instance.Language = culture.Name;
                 }
 
-                var listStrings = new System.Collections.Generic.List<ResourceDictionary>();
+                var dictionaries = new System.Collections.Generic.List<ResourceDictionary>();
                 foreach (ResourceDictionary d in System.Windows.Application.Current.Resources.MergedDictionaries)
                 {
-                    listStrings.Add(d);
+                    dictionaries.Add(d);
                 }
                 var requestedCulture = "Resource/Language/" + AboutUs.Instance.Language + ".xaml";
-                var resourceDictionary = listStrings.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
+                var resourceDictionary = dictionaries.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
                 if (resourceDictionary != null)
                 {
                     // Removing and re-adding moves the dictionary to the end of
