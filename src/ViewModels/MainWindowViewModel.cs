@@ -484,7 +484,7 @@ namespace WatermarkRemover.ViewModels
                     // catch shows the error.
                     Mat roi = zero[r.Y, r.Y + r.Height, r.X, r.X + r.Width];
                     Mat dst = new Mat();
-                    Cv2.Add(mask, roi, dst, null, dtype: -1);
+                    Cv2.Add(mask, roi, dst);
                     zero[r.Y, r.Y + r.Height, r.X, r.X + r.Width] = dst;
 
                     // Inpaints src in place with a radius of 30 pixels, so the next rectangle
